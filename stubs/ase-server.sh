@@ -22,5 +22,5 @@ PGOPTIONS="-c client_min_messages=warning" PGPASSWORD=$password psql -h localhos
   -c "alter database \"$database\" set search_path = dbo, ase" -f "$here/ase.sql"
 
 printf '[%s]\nDriver=PostgreSQL Unicode\nServername=localhost\nPort=%s\nDatabase=%s\n' "$dsn" "$port" "$database" > /tmp/sqlm-dsn.ini
-odbcinst -i -s -l -f /tmp/sqlm-dsn.ini >/dev/null
+touch /etc/odbc.ini && odbcinst -i -s -l -f /tmp/sqlm-dsn.ini >/dev/null
 echo "ASE stand-in ready: -S localhost,$port (or -adapter ODBC -S $dsn) -U $login -P $password -D $database"
