@@ -325,7 +325,7 @@ namespace SQLM
             // The error count becomes the process exit code, so 0 means the names comply.
             return m.ErrorCount;
         }
-        void DoExtract()
+        int DoExtract()
         {
             ODBCModelReader reader = ODBCModelReader.ModelReader(Conn, Database, options);
             XMLModelWriter writer = new XMLModelWriter();
@@ -341,7 +341,7 @@ namespace SQLM
                     // reading only the output file still sees it.
                     Out.WriteLine("ERROR:Could not read table " + Table);
                     SQLModelConsole.WriteLog(LogLevel.ERROR, "Could not read table " + Table);
-                    return;
+                    return -1;
                 }
                 m.LocalTables.Add(t);
             }
@@ -359,6 +359,7 @@ namespace SQLM
                 // With -split, one file is written per table and Out is not used.
                 writer.WriteModelToFiles(m);
             }
+            return 0;
         }
 
         // True when the argument after index i exists and is not itself a switch
@@ -569,9 +570,8 @@ namespace SQLM
                 return false;
             }
 
-            // "AseAdo" passes this check, but OpenConnection only builds a connection for
-            // "AseMono" and "ODBC".
-            if (Adapter != "AseAdo" && Adapter != "AseMono" && Adapter != "ODBC")
+            // OpenConnection only builds a connection for "AseMono" and "ODBC".
+            if (Adapter != "AseMono" && Adapter != "ODBC")
             {
                 Console.WriteLine("ERROR: Invalid version for Adapter: " + Adapter + ". Valid values are SybaseADO and ODBC");
                 valid = false;
@@ -822,7 +822,7 @@ namespace SQLM
 
                     if (exe.Extract)
                     {
-                        exe.DoExtract();
+                        result = exe.DoExtract();
                     }
                     else if (exe.Compare)
                     {
@@ -854,8 +854,11 @@ namespace SQLM
             }
             catch (Exception ex)
             {
-                // Any exception from any command ends the run with exit code -1.
+                // Any exception from any command ends the run with exit code -1. What was
+                // already written to the output is flushed and the file closed.
                 dumpException(ex);
+                if (exe.Out != null)
+                    exe.Out.Close();
                 return -1;
             }
             return result;
