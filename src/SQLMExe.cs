@@ -671,10 +671,10 @@ namespace SQLM
         static void CleanStdin()
         {
             int c = Console.In.Peek();
-            // Only these three code points are skipped, and only at the very start of standard
-            // input. The loop stops at the first other character, or at end of input, where Peek
-            // returns -1.
-            while (c == 180 || c == 9559 || c == 9488)
+            // Only these code points are skipped (a UTF-8 byte order mark read as UTF-8 or as
+            // code page 850), and only at the very start of standard input. The loop stops at
+            // the first other character, or at end of input, where Peek returns -1.
+            while (c == 65279 || c == 180 || c == 9559 || c == 9488)
             {
                 Console.In.Read();
                 c = Console.In.Peek();

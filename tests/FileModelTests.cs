@@ -38,8 +38,8 @@ public class FileModelTests
             "fk2 references columns of p that are neither", "fk3 references columns of p that are neither" })
             Assert.Contains(finding, bad.Err);
         Assert.Equal(8, bad.Err.Split("ERROR:").Length - 1);
-        var sound = Sqlm.Run(dir, Sound, "-check");
-        Assert.Equal("", sound.Err);
+        var sound = Sqlm.Run(dir, "\uFEFF" + Sound, "-check");
+        Assert.Equal((0, "", ""), sound);
     }
 
     [Fact]
