@@ -118,9 +118,7 @@ namespace SQLM
             }
             else if (Adapter == "ODBC")
             {
-                DsnConnection tds = new DsnConnection(DSN, Username, Password,Database, "SQLM", readwrite);
-                
-                Conn = tds;
+                Conn = new DsnConnection(DSN, Username, Password,Database, "SQLM", readwrite);
             }
 
 
