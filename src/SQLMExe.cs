@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Data.Odbc;
 using System.Reflection;
 using System.Threading;
 
@@ -234,7 +233,7 @@ namespace SQLM
             SQLModelConsole.Out = Out;
             
             // Create a false connection with adapter value ASE
-            DbConnection Conn = new DsnConnection((OdbcConnection)null, false);
+            DbConnection Conn = new DsnConnection(null, false);
             Conn.ProductName = "Sybase ASE"; 
 
             ODBCModelWriter writer = ODBCModelWriter.ModelWriter(Conn, options);
